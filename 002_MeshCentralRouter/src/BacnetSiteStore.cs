@@ -78,7 +78,7 @@ namespace MeshCentralRouter
                         // server.
                         if (Key(value.Server, value.BuildingId) != Key(server, value.BuildingId))
                             continue;
-                        if (name != Key(value.Server, value.BuildingId))
+                        if (!string.Equals(name, Key(value.Server, value.BuildingId), StringComparison.OrdinalIgnoreCase))
                             throw new InvalidOperationException(
                                 "Saved BACnet building identity is invalid.");
                         // The profile ID is the first 32 characters of the site key, lower-cased.
@@ -97,7 +97,7 @@ namespace MeshCentralRouter
                     {
                         var value = Read(key);
                         if (value.ProfileId == null ||
-                            name != Key(value.Server, value.ProfileId))
+                            !string.Equals(name, Key(value.Server, value.ProfileId), StringComparison.OrdinalIgnoreCase))
                             throw new InvalidOperationException(
                                 "Saved BACnet profile identity is invalid.");
                         if (Key(value.Server, value.ProfileId) == Key(server, value.ProfileId))

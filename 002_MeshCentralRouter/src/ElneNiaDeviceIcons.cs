@@ -162,7 +162,11 @@ namespace MeshCentralRouter
 
         private static string GetIconPath(int iconNumber)
         {
-            var baseDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            var assembly = Assembly.GetEntryAssembly();
+            // A hosted process has no entry assembly, as OpenEmbeddedIconStream allows for; there
+            // is no install folder to look in then.
+            if (assembly == null) return null;
+            var baseDirectory = Path.GetDirectoryName(assembly.Location);
             return Path.Combine(baseDirectory, "assets", "elnenia", "device-icons", "icon" + iconNumber + ".png");
         }
 

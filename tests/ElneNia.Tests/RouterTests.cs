@@ -91,5 +91,142 @@ namespace ElneNia.Tests
                 }
             });
         }
+        private static BacnetProfileRow Row(MainForm form, string name)
+        {
+            return List(form).RealizedRows.FirstOrDefault(r => r.Visible && r.Configuration.Name == name);
+        }
+
+        [Fact]
+        public void WebSyncSavesSharedProfilesAndFiltersList()
+        {
+            Ui.Run(async () =>
+            {
+                using (var form = Form())
+                {
+                    await SignIn(form);
+                    var list = List(form); var panel = Panel(form);
+                    await Ui.Until(() => list.ItemCount == 3);
+                    var saved = BacnetSiteStore.List(standIn.Server);
+                    Assert.Equal(3, saved.Count(s => s.SharedProfileId != null));
+                    BacnetSiteStore.SaveProfile(new SiteConfiguration { Server = standIn.Server, ProfileId = Guid.NewGuid().ToString("N"), Name = "Local HMI", BuildingId = "mesh/north-plant",
+                        MeshNodeId = "node/north-hmi", Enabled = true, BbmdIp = "192.168.10.5" });
+                    panel.RefreshBuildings();
+                    Assert.Equal(4, list.ItemCount);
+                    var empty = Find<Label>(panel, l => l.TextAlign == System.Drawing.ContentAlignment.MiddleCenter);
+                    panel.SetFilter("south");
+                    Assert.Equal(1, list.ItemCount);
+                    panel.SetFilter("no such text");
+                    Assert.Equal("No matching BACnet connections.", empty.Text);
+                    panel.SetFilter("");
+                    panel.SetProfileSource("Local");
+                    Assert.Equal(1, list.ItemCount);
+                    panel.SetProfileSource("Web");
+                    Assert.Equal(3, list.ItemCount);
+                    panel.SetConnectionFilter("Active");
+                    Assert.Equal(0, list.ItemCount);
+                    Assert.StartsWith("No active connections in this view.", empty.Text);
+                    Assert.Equal("Web", Settings.GetRegValue("BacnetProfileSource", "All"));
+                }
+            });
+        }
+
+        [Fact]
+        public void ProfileLinkWithConnectSavesAndConnects()
+        {
+            Ui.Run(async () =>
+            {
+                using (var form = Form("mcrouter://" + standIn.Server + "/control.ashx?bacnetprofile=01458B4AA92A4426A4B927C1E3AD9581&bacnetnode=node/north-gw&bacnetconnect=1"))
+                {
+                    Assert.Equal(standIn.Server, Find<TextBox>(form, t => t.AccessibleName == "Server").Text);
+                    await SignIn(form);
+                    await Ui.Until(() => requests.Any(r => r.Command == "ConnectSite"));
+                    var connect = requests.Single(r => r.Command == "ConnectSite");
+                    Assert.Equal("01458b4aa92a4426a4b927c1e3ad9581", connect.Site.SharedProfileId);
+                    Assert.Matches("^[a-f0-9]{64}$", connect.Ticket);
+                    Assert.Contains(BacnetSiteStore.List(standIn.Server), s => s.SharedProfileId == connect.Site.SharedProfileId);
+                }
+            });
+        }
+
+        [Fact]
+        public void RefreshProbesThenConnectAndDisconnectThroughTheService()
+        {
+            Ui.Run(async () =>
+            {
+                using (var form = Form())
+                {
+                    form.Show();
+                    await SignIn(form);
+                    await Ui.Until(() => Row(form, "North Plant BBMD") != null);
+                    var row = Row(form, "North Plant BBMD");
+                    row.RefreshButton.PerformClick();
+                    await Ui.Until(() => row.Connect.Enabled);
+                    Assert.False(Row(form, "South Campus LAN").Connect.Enabled);
+                    row.Connect.PerformClick();
+                    await Ui.Until(() => row.Connect.Text == "Disconnect" && row.Connect.Enabled);
+                    var connect = requests.Single(r => r.Command == "ConnectSite");
+                    Assert.Equal(row.Configuration.SessionIdentity, connect.Site.SessionIdentity);
+                    Assert.Matches("^[a-f0-9]{64}$", connect.Ticket);
+                    Assert.True(Panel(form).HasOwnedConnection);
+                    row.Connect.PerformClick();
+                    await Ui.Until(() => requests.Any(r => r.Command == "Disconnect") && row.Connect.Text == "Connect");
+                    Assert.Equal("lease", requests.Last(r => r.Command == "Disconnect").Lease);
+                    Assert.False(Panel(form).HasOwnedConnection);
+                }
+            });
+        }
+
+        [Fact]
+        public void AddProfileOffersTheAgentInterfaces()
+        {
+            Ui.Run(async () =>
+            {
+                using (var form = Form())
+                {
+                    form.Show();
+                    await SignIn(form);
+                    string[] offered = null;
+                    form.BeginInvoke(new Action(async () =>
+                    {
+                        await Ui.Until(() => Application.OpenForms.OfType<Form>().Any(f => f.Text == "Add BACnet"));
+                        var dialog = Application.OpenForms.OfType<Form>().First(f => f.Text == "Add BACnet");
+                        var address = Find<ComboBox>(dialog, c => c.AccessibleName == "Agent interface or manual IPv4 address");
+                        await Ui.Until(() => address.Items.Count > 0);
+                        offered = address.Items.Cast<BacnetAgentInterface>().Select(i => i.DisplayName).ToArray();
+                        Find<TextBox>(dialog, t => t.MaxLength == 120).Text = "Gateway LAN";
+                        Find<Button>(dialog, b => b.Text == "Save").PerformClick();
+                    }));
+                    Find<Button>(form, b => b.Text == "Add BACnet").PerformClick();
+                    Assert.Equal(new[] { "Ethernet - 192.168.10.50/24" }, offered);
+                    await Ui.Until(() => Row(form, "Gateway LAN") != null);
+                    var saved = Row(form, "Gateway LAN").Configuration;
+                    Assert.Equal("direct", saved.ConnectionMode);
+                    Assert.Equal("192.168.10.50", saved.BbmdIp);
+                    Assert.Equal(24, saved.SubnetPrefixLength);
+                    Assert.Equal("node/north-gw", saved.MeshNodeId);
+                }
+            });
+        }
+
+        [Fact]
+        public void DetailsShowTheProfile()
+        {
+            Ui.Run(async () =>
+            {
+                using (var form = Form())
+                {
+                    form.Show();
+                    await SignIn(form);
+                    await Ui.Until(() => Row(form, "North Plant LAN") != null);
+                    Row(form, "North Plant LAN").Details.PerformClick();
+                    var details = Application.OpenForms.OfType<BacnetDetailsForm>().Single();
+                    var text = Find<TextBox>(details, t => t.Multiline).Text;
+                    Assert.Contains("Profile: North Plant LAN", text);
+                    Assert.Contains("Connection: Direct LAN 192.168.10.50/24:47808", text);
+                    Assert.Contains("This profile is not connected.", text);
+                    details.Close();
+                }
+            });
+        }
     }
 }
