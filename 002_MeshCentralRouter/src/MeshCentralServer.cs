@@ -93,7 +93,7 @@ namespace MeshCentralRouter
             request["action"] = action; request["reqid"] = id;
             try
             {
-                await Send(request).ConfigureAwait(false);
+                if (!answer.Task.IsCompleted) await Send(request).ConfigureAwait(false);
                 if (await Task.WhenAny(answer.Task, Task.Delay(30000)).ConfigureAwait(false) != answer.Task)
                     throw new TimeoutException("The server did not answer in time.");
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -88,9 +89,29 @@ namespace ElneNia.Tests
                     Assert.Equal(new[] { "North Plant", "South Campus" }, form.meshcentral.meshes.Values.Select(m => m.name).OrderBy(n => n));
                     Assert.Equal(0, form.meshcentral.nodes["node/south-ws"].conn & 1);
                     Assert.Equal(3, form.meshcentral.nodes.Count);
+                    File.WriteAllText(standIn.DataFile, File.ReadAllText(standIn.DataFile).Replace("\"online\": false", "\"online\": true"));
+                    await Ui.Until(() => (form.meshcentral.nodes["node/south-ws"].conn & 1) == 1);
                 }
             });
         }
+        [Fact]
+        public async Task ConcurrentAnswersStayWithTheirRequestsAndAClosedConnectionFails()
+        {
+            var mesh = new MeshCentralServer();
+            await mesh.ConnectAsync(standIn.Server, "tech", "bacnet-demo");
+            var gateway = mesh.GetBacnetInterfacesAsync("node/north-gw");
+            var hmi = mesh.GetBacnetInterfacesAsync("node/north-hmi");
+            var missing = mesh.GetSharedBacnetProfileAsync("node/north-gw", "ffffffffffffffffffffffffffffffff");
+            var probe = mesh.AuthorizeBacnetAsync(new SiteConfiguration { BuildingId = "mesh/south-campus", MeshNodeId = "node/south-ws", BbmdIp = "192.168.20.40", ConnectionMode = "direct", SubnetPrefixLength = 24 }, true);
+            Assert.Equal("192.168.10.50", (await gateway).Single().Address);
+            Assert.Equal("192.168.10.60", (await hmi).Single().Address);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => missing);
+            Assert.Equal("AgentOffline", (await probe).code);
+            Assert.Null((await probe).ticket);
+            mesh.Dispose();
+            await Assert.ThrowsAsync<IOException>(() => mesh.GetSharedBacnetCatalogAsync());
+        }
+
         private static BacnetProfileRow Row(MainForm form, string name)
         {
             return List(form).RealizedRows.FirstOrDefault(r => r.Visible && r.Configuration.Name == name);
