@@ -43,7 +43,7 @@ namespace MeshCentralRouter
             wsurl = new Uri("wss://" + server.Trim().TrimEnd('/') + "/control.ashx");
             using (var timeout = new CancellationTokenSource(15000))
                 await socket.ConnectAsync(wsurl, timeout.Token).ConfigureAwait(false);
-            var receiving = Task.Run(Receive);
+            _ = Task.Run(Receive);
             await Send(new Dictionary<string, object> { { "action", "signin" }, { "username", user }, { "password", password } }).ConfigureAwait(false);
             if (await Task.WhenAny(loaded.Task, Task.Delay(15000)).ConfigureAwait(false) != loaded.Task)
                 throw new TimeoutException("The server did not answer the sign-in.");

@@ -13,7 +13,6 @@ namespace ElneNia.Bacnet.Service
     public sealed class MachineConfiguration
     {
         private const string KeyPath = @"SOFTWARE\elneNia\BACnet";
-        private static readonly object sync = new object();
         public string[] AuthorizedSids { get; private set; }
         public ushort? LocalNetwork { get; private set; }
         private string[] allowedServers;
@@ -43,12 +42,11 @@ namespace ElneNia.Bacnet.Service
         {
             ValidateSid(sid);
             string value = new SecurityIdentifier(sid).Value;
-            lock (sync)
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyPath))
-                {
-                    string[] current = key.GetValue("AuthorizedSids") as string[] ?? new string[0];
-                    if (Array.IndexOf(current, value) < 0) key.SetValue("AuthorizedSids", current.Concat(new[] { value }).ToArray(), RegistryValueKind.MultiString);
-                }
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyPath))
+            {
+                string[] current = key.GetValue("AuthorizedSids") as string[] ?? new string[0];
+                if (Array.IndexOf(current, value) < 0) key.SetValue("AuthorizedSids", current.Concat(new[] { value }).ToArray(), RegistryValueKind.MultiString);
+            }
         }
 
         /// <summary>
@@ -84,9 +82,8 @@ namespace ElneNia.Bacnet.Service
             if (LocalNetwork.HasValue) return;
             if (existing.HasValue) { LocalNetwork = existing; return; }
             ushort picked = (ushort)new Random().Next(1, 65535);
-            lock (sync)
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyPath))
-                    key.SetValue("LocalNetwork", (int)picked, RegistryValueKind.DWord);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyPath))
+                key.SetValue("LocalNetwork", (int)picked, RegistryValueKind.DWord);
             LocalNetwork = picked;
         }
 
