@@ -70,6 +70,10 @@ namespace ElneNia.Tests
             guard.BeforeOpen();
             var afterCrash = RemoteLeaseGuard.OpenMachine();
             Assert.InRange((afterCrash.NotBefore - DateTime.UtcNow).TotalSeconds, 38, 40);
+            // Only the start right after the unclean stop waits: the wait is stored and the mark cleared.
+            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\elneNia\BACnet\RemoteLease"))
+                Assert.Equal(0, Convert.ToInt32(key.GetValue("SessionOpen")));
+            Assert.Equal(afterCrash.NotBefore, RemoteLeaseGuard.OpenMachine().NotBefore);
             var wait = DateTime.UtcNow.AddSeconds(90);
             afterCrash.Released(wait);
             Assert.Equal(wait, RemoteLeaseGuard.OpenMachine().NotBefore);

@@ -24,7 +24,7 @@ namespace ElneNia.Bacnet.Service
         private const byte PrefixLength = 30;
         // A power of two between Wintun's 128 KiB minimum and 64 MiB maximum ring capacity.
         private const uint RingCapacity = 0x400000;
-        private const int ErrorNoMoreItems = 259, ErrorObjectAlreadyExists = 5010;
+        private const int ErrorBufferOverflow = 111, ErrorNoMoreItems = 259, ErrorObjectAlreadyExists = 5010;
         private readonly CancellationToken cancel;
         private IntPtr adapter, session;
         private readonly WaitHandle readReady;
@@ -83,7 +83,13 @@ namespace ElneNia.Bacnet.Service
         public void Send(byte[] packet)
         {
             IntPtr buffer = WintunAllocateSendPacket(session, (uint)packet.Length);
-            if (buffer == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error(), "The elneNia BACnet adapter could not send.");
+            if (buffer == IntPtr.Zero)
+            {
+                // A full ring drops this datagram, as UDP may; any other error (the adapter gone) throws.
+                int error = Marshal.GetLastWin32Error();
+                if (error == ErrorBufferOverflow) return;
+                throw new Win32Exception(error, "The elneNia BACnet adapter could not send.");
+            }
             Marshal.Copy(packet, 0, buffer, packet.Length);
             WintunSendPacket(session, buffer);
         }

@@ -43,7 +43,12 @@ namespace ElneNia.Bacnet.Service
                 var guard = new RemoteLeaseGuard { NotBefore = new DateTime(Convert.ToInt64(key.GetValue("NotBeforeUtc")), DateTimeKind.Utc) };
                 // The wait only moves later, so a stored wait beyond the lease is kept.
                 DateTime leaseEnd = DateTime.UtcNow.AddSeconds(AgentLeaseSeconds);
-                if (Convert.ToInt32(key.GetValue("SessionOpen")) != 0 && leaseEnd > guard.NotBefore) guard.NotBefore = leaseEnd;
+                if (Convert.ToInt32(key.GetValue("SessionOpen")) != 0)
+                {
+                    if (leaseEnd > guard.NotBefore) guard.NotBefore = leaseEnd;
+                    // Stored and unmarked, so only the start right after the unclean stop waits.
+                    guard.Released(guard.NotBefore);
+                }
                 return guard;
             }
         }
