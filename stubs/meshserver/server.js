@@ -17,6 +17,7 @@ let data = JSON.parse(fs.readFileSync(dataPath, 'utf8'));
 const controls = new Set();       // signed-in control.ashx sockets
 const tickets = new Map();        // ticket -> { user, site, traceid, expires }
 const busy = new Set();           // nodeids with an open BACnet tunnel
+const fdt = new Map();            // the BBMD's foreign devices: 'ip:port' -> { ip, port, ttl, at }
 
 const server = https.createServer({
   key: fs.readFileSync(path.join(__dirname, 'cert', 'key.pem')),
@@ -154,12 +155,23 @@ function tunnel(ws, grant) {
     const fn = packet[1], body = packet.subarray(4);
     const devices = data.site.devices;
     if (!lan && same(bbmd, to.ip, to.port)) {
-      if (fn === 5) return reply(bbmd, bvlc(0, Buffer.from([0, 0])));
-      if (fn === 6) { // Read-FDT: this agent's registration, TTL 120, 150 s remaining
-        const entry = Buffer.concat([ipBytes(self.ip), Buffer.from([self.port >> 8, self.port & 255, 0, 120, 0, 150])]);
-        return reply(bbmd, bvlc(7, entry));
+      const key = self.ip + ':' + self.port;
+      if (fn === 5) { // Register-Foreign-Device: recorded with its TTL; TTL 0 removes it
+        const ttl = body.readUInt16BE(0);
+        if (ttl === 0) fdt.delete(key); else fdt.set(key, { ip: self.ip, port: self.port, ttl, at: Date.now() });
+        return reply(bbmd, bvlc(0, Buffer.from([0, 0])));
+      }
+      // A registration lasts its TTL plus 30 s of grace.
+      const left = r => r.ttl + 30 - Math.floor((Date.now() - r.at) / 1000);
+      for (const [k, r] of fdt) if (left(r) <= 0) fdt.delete(k);
+      if (fn === 6) { // Read-FDT: each registration, its TTL and the seconds left
+        const entries = [...fdt.values()].map(r =>
+          Buffer.concat([ipBytes(r.ip), Buffer.from([r.port >> 8, r.port & 255, r.ttl >> 8, r.ttl & 255, left(r) >> 8, left(r) & 255])]));
+        return reply(bbmd, bvlc(7, Buffer.concat(entries)));
       }
       if (fn !== 9 && fn !== 10) return;
+      // Distribute-Broadcast-To-Network from a device that is not registered: NAK.
+      if (fn === 9 && !fdt.has(key)) return reply(bbmd, bvlc(0, Buffer.from([0x00, 0x60])));
       const npdu = parseNpdu(body);
       if (npdu.message === 18) return reply(bbmd, bvlc(10, networkNumberIs()));
       // Distributed broadcasts reach the devices; their local broadcasts come back forwarded.
@@ -183,6 +195,8 @@ function tunnel(ws, grant) {
 function parseNpdu(b) {
   if (b.length < 2 || b[0] !== 1) return {};
   const control = b[1]; let o = 2;
+  // Addressed to another network (a DNET other than the global 0xFFFF): not for this site.
+  if ((control & 0x20) && b.readUInt16BE(2) !== 0xFFFF) return {};
   if (control & 0x20) o += 3 + b[o + 2];
   if (control & 0x08) o += 3 + b[o + 2];
   if (control & 0x20) o += 1;

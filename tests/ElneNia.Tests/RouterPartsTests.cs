@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -126,6 +128,30 @@ namespace ElneNia.Tests
                 Assert.Throws<InvalidDataException>(() => BacnetSupportSetup.ValidateRelease(bad));
             Assert.True(BacnetSupportSetup.SetupVersionMatches(" 1.13.0 ", "1.13.0"));
             Assert.False(BacnetSupportSetup.SetupVersionMatches("1.13", "1.13.0"));
+        }
+
+        [Fact]
+        public async Task UpdateCheckReadsTheReleaseHostAndRefusesASetupOfAnotherVersion()
+        {
+            string setup = Path.GetTempFileName();
+            File.WriteAllText(setup, "elneNia test setup 1.13.0");
+            var host = Process.Start(new ProcessStartInfo("node", "releases.js 1.13.0 \"" + setup + "\"")
+            {
+                WorkingDirectory = Path.Combine(StandIn.Root, "stubs", "meshserver"), UseShellExecute = false, RedirectStandardOutput = true
+            });
+            try
+            {
+                Assert.StartsWith("Release host stand-in", host.StandardOutput.ReadLine());
+                var release = await BacnetSupportSetup.GetReleaseAsync();
+                Assert.Equal("1.13.0", release.Version);
+                Assert.Equal(new FileInfo(setup).Length, release.Size);
+                using (var sha = SHA384.Create())
+                    Assert.Equal(BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(setup))).Replace("-", ""), release.Sha384, ignoreCase: true);
+                // Downloaded and hashed, the file still carries no product version of 1.13.0.
+                var refused = await Assert.ThrowsAsync<InvalidDataException>(() => BacnetSupportSetup.StartRouterUpdateAsync(release));
+                Assert.Equal("Setup version does not match its release manifest.", refused.Message);
+            }
+            finally { host.Kill(); host.WaitForExit(5000); File.Delete(setup); }
         }
 
         [Fact]
