@@ -90,7 +90,10 @@ namespace MeshCentralRouter
             // node.icon is 1-based. Zero, negative or out-of-range values, or a missing node, fall
             // back to image index 7.
             int nodeIcon = node == null || node.icon < 1 || node.icon > icons.Images.Count ? 7 : node.icon - 1;
+            // Each read of the image list returns a new copy, so the one it replaces is disposed.
+            Image shown = icon.Image;
             icon.Image = icons.Images[nodeIcon];
+            if (shown != null) shown.Dispose();
             tips.SetToolTip(title, "Profile: " + name + "\r\nSource: " + (Configuration.SharedProfileId == null ? "Local" : "Web") + "\r\nAgent: " + broker + "\r\nGroup: " + group);
             tips.SetToolTip(status, "Connection: " + endpoint + "\r\n" + BacnetUiText.UserMessage(reason) + (warning ? "\r\nOpen Details for the BACnet network configuration warning." : ""));
         }
@@ -99,9 +102,11 @@ namespace MeshCentralRouter
         {
             if (disposing)
             {
-                // The image is detached before the list that owns it is disposed, so the picture
-                // box does not keep a disposed image.
+                // The shown image is the row's own copy: it is detached, so the picture box does
+                // not keep a disposed image, and disposed with the list.
+                Image shown = icon.Image;
                 icon.Image = null;
+                if (shown != null) shown.Dispose();
                 icons.Dispose();
                 tips.Dispose();
                 titleFont.Dispose();

@@ -27,7 +27,7 @@ public static class SupportInstaller {
  /// MachineConfiguration.Exists report. An existing registration is never re-created; its ImagePath
  /// must resolve to this assembly or installation stops before the registry or service is touched.
  /// </summary>
- public static void Install(string sid) { InstallationSecurity.ValidateDirectory(AppDomain.CurrentDomain.BaseDirectory); bool freshMachineBinding=!Registered() && !MachineConfiguration.Exists(); MachineConfiguration.ValidateSid(sid); Stop(); MachineConfiguration.Authorize(sid); if(freshMachineBinding) RemoteLeaseGuard.InitializeNewMachine(); if(!Registered()) using(ServiceProcessInstaller pi=new ServiceProcessInstaller { Account=ServiceAccount.LocalSystem }) using(ServiceInstaller si=new ServiceInstaller { ServiceName="ElneNiaBacnet", DisplayName="elneNia BACnet Support", Description="Owns the local elneNia BACnet adapter. No building is connected at startup.", StartType=ServiceStartMode.Automatic }) { pi.Context=new System.Configuration.Install.InstallContext(null,new[]{"/assemblypath="+Assembly.GetExecutingAssembly().Location}); pi.Installers.Add(si); var cfg=new Hashtable(); try { pi.Install(cfg); pi.Commit(cfg); } catch { pi.Rollback(cfg); throw; } } else using(RegistryKey k=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\ElneNiaBacnet")) if(!String.Equals(Path.GetFullPath(Convert.ToString(k.GetValue("ImagePath")).Trim('"')),Assembly.GetExecutingAssembly().Location,StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Existing BACnet service uses another location. Repair from its registered installation."); using(RegistryKey k=Registry.LocalMachine.CreateSubKey(@"SOFTWARE\elneNia\BACnet")) { k.SetValue("InstallDirectory",AppDomain.CurrentDomain.BaseDirectory); k.SetValue("ProtocolVersion",1); k.SetValue("Version","1.12.9"); } using(ServiceController sc=new ServiceController("ElneNiaBacnet")){ sc.Start(); sc.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(30)); } }
+ public static void Install(string sid) { InstallationSecurity.ValidateDirectory(AppDomain.CurrentDomain.BaseDirectory); bool freshMachineBinding=!Registered() && !MachineConfiguration.Exists(); MachineConfiguration.ValidateSid(sid); if(Registered()) using(RegistryKey k=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\ElneNiaBacnet")) if(!String.Equals(Path.GetFullPath(Convert.ToString(k.GetValue("ImagePath")).Trim('"')),Assembly.GetExecutingAssembly().Location,StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Existing BACnet service uses another location. Repair from its registered installation."); Stop(); MachineConfiguration.Authorize(sid); if(freshMachineBinding) RemoteLeaseGuard.InitializeNewMachine(); if(!Registered()) using(ServiceProcessInstaller pi=new ServiceProcessInstaller { Account=ServiceAccount.LocalSystem }) using(ServiceInstaller si=new ServiceInstaller { ServiceName="ElneNiaBacnet", DisplayName="elneNia BACnet Support", Description="Owns the local elneNia BACnet adapter. No building is connected at startup.", StartType=ServiceStartMode.Automatic }) { pi.Context=new System.Configuration.Install.InstallContext(null,new[]{"/assemblypath="+Assembly.GetExecutingAssembly().Location}); pi.Installers.Add(si); var cfg=new Hashtable(); try { pi.Install(cfg); pi.Commit(cfg); } catch { pi.Rollback(cfg); throw; } } using(RegistryKey k=Registry.LocalMachine.CreateSubKey(@"SOFTWARE\elneNia\BACnet")) { k.SetValue("InstallDirectory",AppDomain.CurrentDomain.BaseDirectory); k.SetValue("ProtocolVersion",1); k.SetValue("Version","1.12.9"); } using(ServiceController sc=new ServiceController("ElneNiaBacnet")){ sc.Start(); sc.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(30)); } }
   /// <summary>
   /// DeleteSubKeyTree is called with false, so uninstalling on a machine without the settings key
   /// does not throw.
@@ -35,7 +35,8 @@ public static class SupportInstaller {
   public static void Uninstall() { Stop(); if(Registered()) using(ServiceInstaller si=new ServiceInstaller { ServiceName="ElneNiaBacnet" }){ si.Context=new System.Configuration.Install.InstallContext(null,new string[0]); si.Uninstall(null); } Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\elneNia\BACnet",false); }
  /// <summary>
  /// Polls the service for up to 45 seconds. Connection and read failures are retried every 250 ms.
- /// An InvalidOperationException, including a NeedsRepair reply, ends the wait at once.
+ /// An InvalidOperationException, including a NeedsRepair reply, ends the wait at once; the
+ /// ObjectDisposedException of an attempt whose budget ran out is retried.
  /// </summary>
  public static void Verify() {
   DateTime deadline=DateTime.UtcNow.AddSeconds(45);
@@ -51,7 +52,7 @@ public static class SupportInstaller {
      if(s.State==SupportState.Ready && s.ProtocolVersion==1 && s.SessionProtocol==1 && s.LocalClientProtocol==1 && s.ProfileProtocol == 1) return;
      if(s.State==SupportState.NeedsRepair) throw new InvalidOperationException(s.Detail);
     }
-   } catch(InvalidOperationException) { throw; } catch(Exception) { }
+   } catch(ObjectDisposedException) { } catch(InvalidOperationException) { throw; } catch(Exception) { }
    Thread.Sleep(250);
   }
   throw new System.TimeoutException("BACnet service did not become ready.");
