@@ -81,10 +81,10 @@ namespace MeshCentralRouter
                     break;
             }
             string name = string.IsNullOrWhiteSpace(Configuration.Name) ? group : Configuration.Name;
-            string broker = (node != null ? node.name : null) ?? "Unavailable relay";
+            string relay = (node != null ? node.name : null) ?? "Unavailable relay";
             string endpoint = Configuration.EndpointDescription;
             // Showing the relay after the name only when they differ avoids titles like "X - X".
-            title.Text = name == broker ? name : name + " - " + broker;
+            title.Text = name == relay ? name : name + " - " + relay;
             status.Text = BacnetUiText.ConnectionState(state) + (warning ? " (network warning)" : "") + " | " + endpoint;
             status.ForeColor = warning ? Color.FromArgb(136, 84, 0) : ElneNiaBranding.TextColor;
             // node.icon is 1-based. Zero, negative or out-of-range values, or a missing node, fall
@@ -94,7 +94,7 @@ namespace MeshCentralRouter
             Image shown = icon.Image;
             icon.Image = icons.Images[nodeIcon];
             if (shown != null) shown.Dispose();
-            tips.SetToolTip(title, "Profile: " + name + "\r\nSource: " + (Configuration.SharedProfileId == null ? "Local" : "Web") + "\r\nAgent: " + broker + "\r\nGroup: " + group);
+            tips.SetToolTip(title, "Profile: " + name + "\r\nSource: " + (Configuration.SharedProfileId == null ? "Local" : "Web") + "\r\nAgent: " + relay + "\r\nGroup: " + group);
             tips.SetToolTip(status, "Connection: " + endpoint + "\r\n" + BacnetUiText.UserMessage(reason) + (warning ? "\r\nOpen Details for the BACnet network configuration warning." : ""));
         }
 

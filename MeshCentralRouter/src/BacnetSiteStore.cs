@@ -65,12 +65,12 @@ namespace MeshCentralRouter
         public static IList<SiteConfiguration> List(string server)
         {
             if (string.IsNullOrEmpty(server)) return new List<SiteConfiguration>();
-            using (var building = Registry.CurrentUser.OpenSubKey(Root, true))
+            using (var sites = Registry.CurrentUser.OpenSubKey(Root, true))
             {
                 // Migrates old per-building entries into profiles once; the MigratedProfile marker
                 // makes later calls skip them, and an existing profile is never overwritten.
-                if (building != null) foreach (var name in building.GetSubKeyNames())
-                    using (var key = building.OpenSubKey(name, true))
+                if (sites != null) foreach (var name in sites.GetSubKeyNames())
+                    using (var key = sites.OpenSubKey(name, true))
                     {
                         if (key.GetValue("MigratedProfile") != null) continue;
                         var value = Read(key);

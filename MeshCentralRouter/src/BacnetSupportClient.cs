@@ -80,7 +80,7 @@ namespace MeshCentralRouter
         {
             const uint queryConfig = 0x1, queryStatus = 0x4;
             var scm = OpenSCManager(null, null, queryConfig);
-            var service32 = IntPtr.Zero;
+            var serviceHandle = IntPtr.Zero;
             // 36 bytes is the size of SERVICE_STATUS_PROCESS (nine 4-byte fields); level 0 selects
             // that structure.
             var status = Marshal.AllocHGlobal(36);
@@ -88,10 +88,10 @@ namespace MeshCentralRouter
             {
                 if (scm == IntPtr.Zero)
                     throw new Win32Exception(Marshal.GetLastWin32Error());
-                service32 = OpenService(scm, service.ServiceName, queryStatus);
+                serviceHandle = OpenService(scm, service.ServiceName, queryStatus);
                 int needed;
-                if (service32 == IntPtr.Zero ||
-                    !QueryServiceStatusEx(service32, 0, status, 36, out needed))
+                if (serviceHandle == IntPtr.Zero ||
+                    !QueryServiceStatusEx(serviceHandle, 0, status, 36, out needed))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 // The process ID is the eighth field, at offset 7 × 4 = 28.
                 return unchecked((uint)Marshal.ReadInt32(status, 28));
@@ -99,8 +99,8 @@ namespace MeshCentralRouter
             finally
             {
                 Marshal.FreeHGlobal(status);
-                if (service32 != IntPtr.Zero)
-                    CloseServiceHandle(service32);
+                if (serviceHandle != IntPtr.Zero)
+                    CloseServiceHandle(serviceHandle);
                 if (scm != IntPtr.Zero)
                     CloseServiceHandle(scm);
             }
@@ -139,13 +139,13 @@ namespace MeshCentralRouter
                     installDirectory = Path.GetDirectoryName(imagePath);
                     if (!File.Exists(imagePath))
                         return SupportHealth.Classify(true, false, false, false, null);
-                    using (var sw = baseKey.OpenSubKey(@"SOFTWARE\elneNia\BACnet"))
+                    using (var settings = baseKey.OpenSubKey(@"SOFTWARE\elneNia\BACnet"))
                     {
                         int installedProtocol;
                         // A missing or unparsable protocol value is tolerated here; only a
                         // readable value other than 1 fails early, before the pipe is tried.
-                        if (sw != null && int.TryParse(
-                            Convert.ToString(sw.GetValue("ProtocolVersion")),
+                        if (settings != null && int.TryParse(
+                            Convert.ToString(settings.GetValue("ProtocolVersion")),
                             out installedProtocol) && installedProtocol != 1)
                         {
                             return SupportHealth.Failure(SupportState.NeedsUpgrade,

@@ -147,10 +147,10 @@ function tunnel(ws, grant) {
     const op = raw[8], to = { ip: Array.from(raw.subarray(9, 13)).join('.'), port: raw.readUInt16BE(13) };
     if (op === 6) { ws.send(frame(7, '0.0.0.0', 0, Buffer.alloc(0))); return ws.close(); }
     if (op !== 3) return; // op 8 is the heartbeat
-    try { site_(to, raw.subarray(17)); } catch (e) { /* malformed BACnet is dropped, as on a LAN */ }
+    try { sendToSite(to, raw.subarray(17)); } catch (e) { /* malformed BACnet is dropped, as on a LAN */ }
   });
 
-  function site_(to, packet) {
+  function sendToSite(to, packet) {
     const bbmd = data.site.bbmd;
     const fn = packet[1], body = packet.subarray(4);
     const devices = data.site.devices;

@@ -194,7 +194,7 @@ namespace ElneNia.Bacnet.Core
             verified.Add(ep.ToString()); Log("Peer verified: " + ep + " (agent correlated object-identifier read)");
             // A report recorded before verification is checked now against a temporary site
             // number, because ValidateTemporaryLink ignores unverified origins.
-            ushort mirrored; if (reported.TryGetValue(ep.ToString(), out mirrored)) ValidateTemporaryLink(ep, mirrored);
+            ushort reportedNetwork; if (reported.TryGetValue(ep.ToString(), out reportedNetwork)) ValidateTemporaryLink(ep, reportedNetwork);
             RouteObservation deferred;
             if (pendingRoutes.TryGetValue(ep.ToString(), out deferred))
             {
@@ -361,12 +361,12 @@ namespace ElneNia.Bacnet.Core
             if (!Ready || packet.Length > 512 || !SiteConfiguration.IsPrivate(origin.Address) || origin.Port != Bbmd.Port || !IsIAm(n)) return false;
             // An I-Am with no network fields, framed as a forwarded NPDU (function 4) directly
             // from the BBMD, is held even without a routed destination.
-            bool queen = !n.DestinationNetwork.HasValue && !n.SourceNetwork.HasValue && packet[1] == 0x04 && sender.Equals(Bbmd);
+            bool forwardedLocal = !n.DestinationNetwork.HasValue && !n.SourceNetwork.HasValue && packet[1] == 0x04 && sender.Equals(Bbmd);
             // Otherwise only a routed announcement addressed to all networks or
             // to the adapter network is held.
-            if (!queen && (!n.DestinationNetwork.HasValue || n.HopCount <= 1 || (n.DestinationNetwork.Value != 65535 && n.DestinationNetwork.Value != LocalNetwork))) return false;
+            if (!forwardedLocal && (!n.DestinationNetwork.HasValue || n.HopCount <= 1 || (n.DestinationNetwork.Value != 65535 && n.DestinationNetwork.Value != LocalNetwork))) return false;
             // A directed destination must be an admitted local client endpoint.
-            if (!queen && n.DestinationNetwork.Value != 65535 && n.DestinationAddress.Length != 0 && !KnownClient(n.DestinationAddress)) return false;
+            if (!forwardedLocal && n.DestinationNetwork.Value != 65535 && n.DestinationAddress.Length != 0 && !KnownClient(n.DestinationAddress)) return false;
             // Old entries are removed before the duplicate and capacity checks, so stale replies
             // do not take up the 256 slots.
             foreach (string key in pendingDiscovery.Where(x => utcNow() - x.Value.Seen > TimeSpan.FromSeconds(60)).Select(x => x.Key).ToArray()) pendingDiscovery.Remove(key);
