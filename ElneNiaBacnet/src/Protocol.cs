@@ -18,7 +18,7 @@ namespace ElneNia.Bacnet
         public const int MaxMessageBytes = 32 * 1024;
         public const string PipeName = "elneNia.BACnet.v1";
         public const string ServiceName = "ElneNiaBacnet";
-        public const string ProductVersion = "1.12.9";
+        public const string ProductVersion = ReleaseVersion.Product;
 
         public static async Task<T> ReadAsync<T>(Stream stream, CancellationToken cancel)
         {

@@ -632,7 +632,7 @@ namespace MeshCentralRouter
                             var grant = await owner.meshcentral.AuthorizeBacnetAsync(site, true);
                             // A Supported reply from an agent that is not version 3 is stored as
                             // VersionMismatch, so Connect stays disabled.
-                            code = grant.code == "Supported" && grant.version != 3 ? "VersionMismatch" : grant.code;
+                            code = grant.code == "Supported" && grant.version != Protocol.MeshTransportVersion ? "VersionMismatch" : grant.code;
                         }
                         catch (Exception ex)
                         {
@@ -703,7 +703,7 @@ namespace MeshCentralRouter
                 var grant = await owner.meshcentral.AuthorizeBacnetAsync(site, false, connectTrace);
                 // Connecting is allowed only with a Supported version-3 grant. The probe marks
                 // other versions the same way.
-                if (grant.code != "Supported" || grant.version != 3) throw new InvalidOperationException(CapabilityDetail(grant.code));
+                if (grant.code != "Supported" || grant.version != Protocol.MeshTransportVersion) throw new InvalidOperationException(CapabilityDetail(grant.code));
                 await ServiceCommand("ConnectSite", site, grant.ticket, epoch, connectTrace);
                 // These codes come back as a reply instead of an exception, so they are raised
                 // here to record the failure.

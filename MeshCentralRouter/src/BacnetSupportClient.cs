@@ -8,6 +8,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using ElneNia;
 using ElneNia.Bacnet;
 
 namespace MeshCentralRouter
@@ -54,16 +55,16 @@ namespace MeshCentralRouter
                     throw new UnauthorizedAccessException(
                         "BACnet pipe server identity does not match Windows SCM.");
                 }
-                request.ProtocolVersion = 1;
+                request.ProtocolVersion = Protocol.Version;
                 await Protocol.WriteAsync(pipe, request, timeout.Token).ConfigureAwait(false);
                 var status = await Protocol.ReadAsync<Status>(pipe, timeout.Token).ConfigureAwait(false);
                 // Every sub-protocol must be exactly 1; a newer or older service with any
                 // differing value is refused rather than spoken to with the wrong session or
                 // profile format.
-                if (status.ProtocolVersion != 1 ||
+                if (status.ProtocolVersion != Protocol.Version ||
                     status.SessionProtocol != 1 ||
-                    status.LocalClientProtocol != 1 ||
-                    status.ProfileProtocol != 1)
+                    status.LocalClientProtocol != Protocol.LocalClientProtocol ||
+                    status.ProfileProtocol != Protocol.ProfileProtocol)
                 {
                     throw new InvalidOperationException(
                         "Update BACnet support to use compatible saved-profile sessions.");
@@ -146,13 +147,13 @@ namespace MeshCentralRouter
                         // readable value other than 1 fails early, before the pipe is tried.
                         if (settings != null && int.TryParse(
                             Convert.ToString(settings.GetValue("ProtocolVersion")),
-                            out installedProtocol) && installedProtocol != 1)
+                            out installedProtocol) && installedProtocol != Protocol.Version)
                         {
                             return SupportHealth.Failure(SupportState.NeedsUpgrade,
                                 "ProtocolMismatch",
                                 "Installed BACnet support uses IPC protocol " +
                                 installedProtocol + "; this Router requires " +
-                                1 + ".");
+                                Protocol.Version + ".");
                         }
                     }
                 }
@@ -185,7 +186,7 @@ namespace MeshCentralRouter
                                 "BACnet pipe server identity does not match Windows SCM.");
                         }
                         await Protocol.WriteAsync(pipe,
-                            new Request { ProtocolVersion = 1, Command = "GetStatus" },
+                            new Request { ProtocolVersion = Protocol.Version, Command = "GetStatus" },
                             timeout.Token).ConfigureAwait(false);
                         var status = await Protocol.ReadAsync<Status>(pipe, timeout.Token)
                             .ConfigureAwait(false);
@@ -193,7 +194,7 @@ namespace MeshCentralRouter
                         // An unparsable version string counts as too old, and the reported version
                         // is kept on the result so the user sees what is installed.
                         if (!Version.TryParse(status.ServiceVersion, out serviceVersion) ||
-                            serviceVersion < new Version("1.12.9"))
+                            serviceVersion < new Version(ReleaseVersion.Product))
                         {
                             var old = SupportHealth.Failure(
                                 SupportState.NeedsUpgrade,
@@ -207,12 +208,12 @@ namespace MeshCentralRouter
                         // session compatibility diagnosis. Preserve that
                         // diagnosis instead of collapsing it to a generic
                         // version mismatch.
-                        if (status.ProtocolVersion == 1 &&
+                        if (status.ProtocolVersion == Protocol.Version &&
                             status.State == SupportState.Ready)
                         {
                             if (status.SessionProtocol != 1 ||
-                                status.LocalClientProtocol != 1 ||
-                                status.ProfileProtocol != 1)
+                                status.LocalClientProtocol != Protocol.LocalClientProtocol ||
+                                status.ProfileProtocol != Protocol.ProfileProtocol)
                             {
                                 var old = SupportHealth.Failure(
                                     SupportState.NeedsUpgrade,
@@ -262,19 +263,19 @@ namespace MeshCentralRouter
                 if (key == null) return null;
                 Version version;
                 if (!Version.TryParse(Convert.ToString(key.GetValue("ProductVersion")), out version) ||
-                    version < new Version("1.12.9"))
+                    version < new Version(ReleaseVersion.Product))
                     return null;
                 var path = Convert.ToString(key.GetValue("InstallerPath"));
                 var hash = Convert.ToString(key.GetValue("InstallerSha256"));
                 int ipcVersion;
                 if (!int.TryParse(Convert.ToString(key.GetValue("BacnetProtocol")), out ipcVersion) ||
-                    ipcVersion != 1)
+                    ipcVersion != Protocol.Version)
                     return null;
                 if (Convert.ToInt32(key.GetValue("BacnetSessionProtocol", 0)) != 1)
                     return null;
-                if (Convert.ToInt32(key.GetValue("BacnetLocalClientProtocol", 0)) != 1)
+                if (Convert.ToInt32(key.GetValue("BacnetLocalClientProtocol", 0)) != Protocol.LocalClientProtocol)
                     return null;
-                if (Convert.ToInt32(key.GetValue("BacnetProfileProtocol", 0)) != 1)
+                if (Convert.ToInt32(key.GetValue("BacnetProfileProtocol", 0)) != Protocol.ProfileProtocol)
                     return null;
                 // 64 hex characters is the length of a SHA-256 digest.
                 if (!Path.IsPathRooted(path) || !File.Exists(path) || hash.Length != 64)
@@ -369,9 +370,9 @@ namespace MeshCentralRouter
         {
             Version version;
             if (release == null || !Version.TryParse(release.Version, out version) ||
-                version < new Version("1.12.9") || release.BacnetProtocol != 1 ||
-                release.BacnetSessionProtocol != 1 || release.BacnetLocalClientProtocol != 1 ||
-                release.BacnetProfileProtocol != 1 || release.Size < 1 ||
+                version < new Version(ReleaseVersion.Product) || release.BacnetProtocol != Protocol.Version ||
+                release.BacnetSessionProtocol != 1 || release.BacnetLocalClientProtocol != Protocol.LocalClientProtocol ||
+                release.BacnetProfileProtocol != Protocol.ProfileProtocol || release.Size < 1 ||
                 release.Size > 268435456 || release.Sha384 == null || release.Sha384.Length != 96 ||
                 !System.Text.RegularExpressions.Regex.IsMatch(
                     release.Sha384, @"\A[0-9a-fA-F]{96}\z"))
@@ -424,7 +425,7 @@ namespace MeshCentralRouter
         {
             if (release == null) release = await GetReleaseAsync().ConfigureAwait(false);
             ValidateRelease(release);
-            if (new Version(release.Version) < new Version("1.12.9"))
+            if (new Version(release.Version) < new Version(ReleaseVersion.Product))
                 throw new InvalidDataException(
                     "Published setup is older than this Router. Please try again after the matching release is available.");
             var setupUrl = new Uri(release.SetupUrl);

@@ -125,7 +125,7 @@ namespace ElneNia.Bacnet.Service {
             // Every bound field must match the requested site, otherwise traffic could be relayed
             // for a different building. A missing key throws KeyNotFoundException and also ends
             // the session.
-            if (Convert.ToInt32(message["bacnet"]) != 3 ||
+            if (Convert.ToInt32(message["bacnet"]) != Protocol.MeshTransportVersion ||
                 Convert.ToString(message["nodeid"]) != site.MeshNodeId ||
                 Convert.ToString(message["meshid"]) != site.BuildingId ||
                 Convert.ToString(message["bbmd"]) != site.BbmdIp ||
@@ -228,7 +228,7 @@ namespace ElneNia.Bacnet.Service {
       // An error is accepted only before the agent is ready, only after the server bound a trace
       // id, and only when it carries that same trace id and protocol 3; any other error message is
       // treated as unauthorized.
-      if (ready || string.IsNullOrEmpty(trace) || !message.TryGetValue("bacnet", out protocol) || Convert.ToInt32(protocol) != 3 ||
+      if (ready || string.IsNullOrEmpty(trace) || !message.TryGetValue("bacnet", out protocol) || Convert.ToInt32(protocol) != Protocol.MeshTransportVersion ||
           !message.TryGetValue("traceid", out messageTrace) || Convert.ToString(messageTrace) != trace ||
           !message.TryGetValue("error", out error) || !(error is string) || ((string)error).Length > 64)
         throw new UnauthorizedAccessException("Invalid or uncorrelated agent failure response.");

@@ -113,10 +113,10 @@ namespace ElneNia.Bacnet.Service
             var detail = "Adapter ready for BACnet/IP clients. elneNia owns the local network number; it is checked against each building.";
             lock (sync) status = new Status
             {
-                ProtocolVersion = 1, ServiceVersion = "1.12.9", State = SupportState.Ready, Code = "AdapterReady",
+                ProtocolVersion = Protocol.Version, ServiceVersion = Protocol.ProductVersion, State = SupportState.Ready, Code = "AdapterReady",
                 Detail = detail, AdapterName = "elneNia BACnet", AdapterGuid = AdapterOwner.Identity.ToString(),
                 AdapterIp = adapter.HostIp, SiteTransportAvailable = true,
-                SessionProtocol = 1, LocalClientProtocol = 1, ProfileProtocol = 1,
+                SessionProtocol = 1, LocalClientProtocol = Protocol.LocalClientProtocol, ProfileProtocol = Protocol.ProfileProtocol,
                 LocalNetwork = local == null ? (int?)null : local.Value
             };
         }
@@ -210,7 +210,7 @@ namespace ElneNia.Bacnet.Service
                     return new Status { ProtocolVersion = status.ProtocolVersion, ServiceVersion = status.ServiceVersion,
                         State = status.State, Code = code ?? status.Code, Detail = detail ?? status.Detail,
                         AdapterName = status.AdapterName, AdapterGuid = status.AdapterGuid, AdapterIp = status.AdapterIp, LocalNetwork = status.LocalNetwork,
-                        SessionProtocol = 1, LocalClientProtocol = 1, ProfileProtocol = 1,
+                        SessionProtocol = 1, LocalClientProtocol = Protocol.LocalClientProtocol, ProfileProtocol = Protocol.ProfileProtocol,
                         ReconnectWaitSeconds = reconnectWait,
                         SiteTransportAvailable = !inUse && !remoteReleasePending && status.SiteTransportAvailable, SessionState = inUse ? "InUse" : (remoteReleasePending ? "Disconnecting" : "Disconnected"),
                         SessionCode = code ?? (inUse ? "OwnedByAnotherUser" : "Disconnected"),
@@ -222,7 +222,7 @@ namespace ElneNia.Bacnet.Service
                     ProtocolVersion = status.ProtocolVersion, ServiceVersion = status.ServiceVersion,
                     State = status.State, Code = code ?? status.Code, Detail = detail ?? status.Detail,
                     AdapterName = status.AdapterName, AdapterGuid = status.AdapterGuid, AdapterIp = status.AdapterIp,
-                    SiteTransportAvailable = !remoteReleasePending && status.SiteTransportAvailable, SessionProtocol = 1, LocalClientProtocol = 1, ProfileProtocol = 1,
+                    SiteTransportAvailable = !remoteReleasePending && status.SiteTransportAvailable, SessionProtocol = 1, LocalClientProtocol = Protocol.LocalClientProtocol, ProfileProtocol = Protocol.ProfileProtocol,
                     ActiveSiteId = active == null || active.State == "Faulted" ? null : active.SiteId, Lease = lease,
                     SessionState = active == null ? (remoteReleasePending ? "Disconnecting" : "Disconnected") : active.State, SessionCode = code ?? (active == null ? (remoteReleasePending ? Code.RemoteReleasePending : "Disconnected") : active.Code),
                     SessionDetail = detail ?? (active == null ? (remoteReleasePending ? reconnectMessage : "No remote site connected.") : active.Detail),
@@ -312,7 +312,7 @@ namespace ElneNia.Bacnet.Service
                         // Connect and disconnect can take longer, so the deadline becomes 8
                         // seconds from this point.
                         if (request != null && (request.Command == "ConnectSite" || request.Command == "Disconnect")) timeout.CancelAfter(8000);
-                        if (request == null || request.ProtocolVersion != 1) response = SupportHealth.Failure(SupportState.NeedsUpgrade, Code.ProtocolMismatch, "Incompatible BACnet IPC protocol.");
+                        if (request == null || request.ProtocolVersion != Protocol.Version) response = SupportHealth.Failure(SupportState.NeedsUpgrade, Code.ProtocolMismatch, "Incompatible BACnet IPC protocol.");
                         else response = Handle(request, sid);
                         await Protocol.WriteAsync(pipe, Protocol.BoundStatus(response), timeout.Token).ConfigureAwait(false);
                         }
