@@ -468,14 +468,14 @@ namespace ElneNia.Bacnet.Core
                 // full hop count, so remote devices answer.
                 if (!n.DestinationNetwork.HasValue || (n.DestinationNetwork.Value == LocalNetwork && n.DestinationAddress.Length == 0))
                 {
-                    n.DestinationNetwork = (ushort)65535; n.DestinationAddress = new byte[0]; n.HopCount = 255;
+                    n.DestinationNetwork = 65535; n.DestinationAddress = new byte[0]; n.HopCount = 255;
                 }
             }
             if (Ready && frame.Function == 11 && (n.Payload[0] >> 4) == 1)
             {
                 if (!n.DestinationNetwork.HasValue || (n.DestinationNetwork.Value == LocalNetwork && n.DestinationAddress.Length == 0))
                 {
-                    n.DestinationNetwork = (ushort)65535; n.DestinationAddress = new byte[0]; n.HopCount = 255;
+                    n.DestinationNetwork = 65535; n.DestinationAddress = new byte[0]; n.HopCount = 255;
                 }
             }
             // Traffic is dropped until the site network is active, and when the hop count would

@@ -37,7 +37,7 @@ namespace ElneNia.Bacnet.Core
                 n.SourceAddress = Wire.Take(data, ref o, Wire.Take(data, ref o, 1)[0]);
                 // A source network of 0 or 65535, or an empty source address, is not a valid
                 // specific source and is rejected.
-                if ((int?)n.SourceNetwork == 0 || (int?)n.SourceNetwork == 65535 || n.SourceAddress.Length == 0)
+                if (n.SourceNetwork == 0 || n.SourceNetwork == 65535 || n.SourceAddress.Length == 0)
                     throw new InvalidDataException("Invalid NPDU source address");
             }
             // A hop count exists only when a destination network is present, and comes after both

@@ -67,7 +67,7 @@ namespace ElneNia.Bacnet.Service
                 return new MachineConfiguration
                 {
                     AuthorizedSids = sids,
-                    LocalNetwork = saved == null ? (ushort?)null : (ushort)network,
+                    LocalNetwork = saved == null ? null : (ushort)network,
                     allowedServers = (key.GetValue("AllowedServers") as string[] ?? new string[0]).Select(Normalize).Where(s => s.Length != 0).ToArray()
                 };
             }

@@ -109,15 +109,13 @@ namespace ElneNia.Bacnet.Service
 
         private void SetReady(AdapterOwner adapter)
         {
-            var local = config.LocalNetwork;
-            var detail = "Adapter ready for BACnet/IP clients. elneNia owns the local network number; it is checked against each building.";
             lock (sync) status = new Status
             {
                 ProtocolVersion = Protocol.Version, ServiceVersion = Protocol.ProductVersion, State = SupportState.Ready, Code = "AdapterReady",
-                Detail = detail, AdapterName = "elneNia BACnet", AdapterGuid = AdapterOwner.Identity.ToString(),
+                Detail = "Adapter ready for BACnet/IP clients. elneNia owns the local network number; it is checked against each building.", AdapterName = "elneNia BACnet", AdapterGuid = AdapterOwner.Identity.ToString(),
                 AdapterIp = adapter.HostIp, SiteTransportAvailable = true,
                 SessionProtocol = 1, LocalClientProtocol = Protocol.LocalClientProtocol, ProfileProtocol = Protocol.ProfileProtocol,
-                LocalNetwork = local == null ? (int?)null : local.Value
+                LocalNetwork = config.LocalNetwork
             };
         }
 
@@ -132,12 +130,10 @@ namespace ElneNia.Bacnet.Service
                 if (active != null && active.State == "Faulted") RecordRemoteRelease();
                 try
                 {
-                    bool admin = false;
-                    // admin is always false here, so only these five commands are accepted.
                     if (request.Command != "ConnectSite" && request.Command != "Disconnect" && request.Command != "Heartbeat" &&
-                        request.Command != "GetStatus" && request.Command != "GetCapabilities" && !admin)
+                        request.Command != "GetStatus" && request.Command != "GetCapabilities")
                         return SupportHealth.Failure(SupportState.Error, "UnsupportedCommand", "This BACnet command is not available.");
-                    if (request.Command == "ConnectSite" || request.Command == "Disconnect" || request.Command == "Heartbeat" || admin)
+                    if (request.Command == "ConnectSite" || request.Command == "Disconnect" || request.Command == "Heartbeat")
                     {
                         if (request.SessionProtocol != 1) throw new InvalidOperationException("Unsupported BACnet session protocol; update Router/support.");
                         // Checked before ownership so a waiting caller gets the wait time rather
@@ -226,8 +222,8 @@ namespace ElneNia.Bacnet.Service
                     ActiveSiteId = active == null || active.State == "Faulted" ? null : active.SiteId, Lease = lease,
                     SessionState = active == null ? (remoteReleasePending ? "Disconnecting" : "Disconnected") : active.State, SessionCode = code ?? (active == null ? (remoteReleasePending ? Code.RemoteReleasePending : "Disconnected") : active.Code),
                     SessionDetail = detail ?? (active == null ? (remoteReleasePending ? reconnectMessage : "No remote site connected.") : active.Detail),
-                    LocalNetwork = active == null ? status.LocalNetwork : (int?)active.Router.LocalNetwork,
-                    SiteNetwork = active == null ? (int?)null : (active.Router.SiteNetwork == null ? (int?)null : active.Router.SiteNetwork.Value),
+                    LocalNetwork = active == null ? status.LocalNetwork : active.Router.LocalNetwork,
+                    SiteNetwork = active == null ? null : active.Router.SiteNetwork,
                     ReconnectWaitSeconds = reconnectWait,
                     OriginalFailureCode = lastFailureOwner == sid ? lastFailureCode : null, OriginalFailureDetail = lastFailureOwner == sid ? lastFailureDetail : null, OriginalFailureSiteId = lastFailureOwner == sid ? lastFailureSite : null,
                     TemporarySiteNetwork = active != null && active.Router.TemporarySiteNetwork, Routes = active == null ? new int[0] : active.Router.Routes.Keys.Select(n => (int)n).ToArray(),
@@ -318,7 +314,7 @@ namespace ElneNia.Bacnet.Service
                         }
                     }
                 }
-                catch (Exception error) { if (error != null && !cancel.IsCancellationRequested) await Task.Delay(100).ConfigureAwait(false); }
+                catch (Exception) { if (!cancel.IsCancellationRequested) await Task.Delay(100).ConfigureAwait(false); }
                 finally
                 {
                     if (pipe != null)
